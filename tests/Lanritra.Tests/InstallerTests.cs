@@ -16,7 +16,8 @@ public class InstallerTests : IDisposable {
  readonly Vendor vendor=new();
  readonly DateTime now=DateTime.UtcNow;
  readonly byte[] packageKey=Data.RandomBytes(32);
- public void Dispose(){if(Directory.Exists(root))Directory.Delete(root,true);}
+ static readonly string start=Environment.CurrentDirectory;
+ public void Dispose(){Environment.CurrentDirectory=start;if(Directory.Exists(root))Directory.Delete(root,true);}
  string Key(Installation install)=>vendor.Key(install.Public,Term.Year,now.AddHours(-1),now.AddDays(365),packageKey);
  static string Error(Action action)=>Assert.IsType<InvalidDataException>(Record.Exception(action)).Message;
 
