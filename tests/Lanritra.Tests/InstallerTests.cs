@@ -46,7 +46,7 @@ public class InstallerTests : IDisposable {
  }
 
  [Fact]
- public void Activation_is_restored_and_the_session_mark_blocks_a_clock_set_back(){
+ public void Activation_is_restored_the_session_mark_blocks_a_clock_set_back_and_a_damaged_record_is_refused(){
   var install=new Installation(root,vendor.Public);var key=Key(install);
   install.Activate(key,now);
   var restored=new Installation(root,vendor.Public);
@@ -54,6 +54,9 @@ public class InstallerTests : IDisposable {
   Assert.Equal(key,restored.Current.Text);
   restored.CheckSession(now.AddMinutes(30));
   Assert.StartsWith("Đồng hồ máy đang chậm.",new Installation(root,vendor.Public).Load(now));
+  File.WriteAllBytes(Path.Combine(root,"license.dpapi"),Data.RandomBytes(200));
+  var damaged=new Installation(root,vendor.Public);
+  Assert.Equal("Windows không đọc được key đã lưu. Hãy nhập lại key.",damaged.Load(now.AddMinutes(30)));Assert.Null(damaged.Current);
  }
 
  [Fact]
