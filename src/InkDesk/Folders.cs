@@ -26,7 +26,7 @@ static class FolderPaths {
   var value=(input??"").Trim().Trim('"').Replace('/','\\');
   // Example: "D:/Notes" becomes "D:\Notes" and passes. "Notes" and "\\server\share" fail for
   // lacking a drive letter, and "D:\a:b" fails because no colon may appear from index 2 on.
-  if(!Regex.IsMatch(value,@"^[a-zA-Z]:\\")||value.IndexOfAny(System.IO.Path.GetInvalidPathChars())>=0||value.IndexOfAny(new[]{'*','?'})>=0||value.IndexOf(':',2)>=0)throw new InvalidDataException("Nhập đường dẫn đầy đủ trên máy, ví dụ D:\\Ghi chú.");
+  if(!Regex.IsMatch(value,@"^[a-zA-Z]:\\")||value.IndexOfAny(IOPath.GetInvalidPathChars())>=0||value.IndexOfAny(new[]{'*','?'})>=0||value.IndexOf(':',2)>=0)throw new InvalidDataException("Nhập đường dẫn đầy đủ trên máy, ví dụ D:\\Ghi chú.");
   try{value=IOPath.GetFullPath(value);}catch(Exception error) when(error is ArgumentException or NotSupportedException or PathTooLongException){throw new InvalidDataException("Đường dẫn thư mục không hợp lệ hoặc quá dài.");}
   // A length of 3 or less after GetFullPath means a drive root such as "D:\". Roots keep their
   // trailing backslash, and other paths lose it.
